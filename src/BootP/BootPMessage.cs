@@ -24,6 +24,11 @@ namespace Oblerio.Net.BootP
             private set => _options = value;
         }
 
+        public BootPMessage(byte[] dataBuffer)
+        {
+            CopyDataBuffer(dataBuffer);
+            ParseOptions();
+        }
 
         /// <summary>
         /// Writes options from offset 240, adds the end marker 0xFF and zeroes the rest. The

@@ -8,6 +8,16 @@ namespace Oblerio.Net.BootP
 
     public partial class BootPRequestHandlerArgs
     {
+        public BootPRequestHandlerArgs(string macAddress, string ipAddress)
+        {
+            MacAddress = macAddress;
+            IpAddress = ipAddress;
+            Routers = new List<string>();
+            TimeServers = new List<string>();
+            NameServers = new List<string>();
+            NtpServers = new List<string>();
+        }
+
         public bool AssignNewIpAddress { get; set; }
 
         public string MacAddress { get; private set; }

@@ -7,6 +7,12 @@ namespace Oblerio.Net.Udp
 
     public partial class DataReceivedHandlerArgs
     {
+        public DataReceivedHandlerArgs(byte[] receivedData, IPEndPoint remoteIpEndPoint)
+        {
+            ReceivedData = receivedData;
+            RemoteIpEndPoint = remoteIpEndPoint;
+        }
+
         public byte[] ReceivedData { get; private set; }
 
         public IPEndPoint RemoteIpEndPoint { get; private set; }
@@ -29,6 +35,12 @@ namespace Oblerio.Net.Udp
         /// The empty default delegate keeps Invoke from hitting null when nothing is subscribed.
         /// </summary>
         public event DataReceivedHandler DataReceived = delegate { };
+
+        public UdpServer(IUdpClient udpClient)
+        {
+            _stoppingLock = new object();
+            _udpClient = udpClient;
+        }
 
         /// <summary>
         /// Stopping is read on the callback thread and written from Start and Stop, so every access
