@@ -66,6 +66,7 @@ namespace Oblerio.Net.Udp
 
         public void Dispose()
         {
+            Stop();
             if (_udpClient != null)
             {
                 _udpClient.Close();
