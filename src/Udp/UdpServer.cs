@@ -101,8 +101,8 @@ namespace Oblerio.Net.Udp
             {
                 return;
             }
-            // Stop only sets the flag. A receive already posted still completes, and its callback
-            // then declines to post another one.
+            // Stop only sets the flag. A receive already posted still completes, but its callback
+            // hands no data on and declines to post another one.
             Stopping = true;
             _serverIsRunning = false;
         }
@@ -124,7 +124,7 @@ namespace Oblerio.Net.Udp
                 {
                     Log.Debug(StringResources.LookupString(1979113456));
                 }
-                else
+                else if (!Stopping)
                 {
                     Log.Debug(StringResources.LookupString(1979113418));
                     // Subscribers run on the receive callback thread, and the next receive is not
