@@ -114,10 +114,9 @@ namespace Oblerio.Net.BootP
 
         private void InsertTimeOffset()
         {
-            // A zero offset is never sent. BitConverter uses machine byte order, which is
-            // little-endian on typical hosts.
+            // A zero offset is never sent. The offset goes out in network byte order.
             if (_bootPRequestHandlerArgs.TimeOffset != 0)
-                Options.Add(0x02, new BootPOption { Code = 2, Value = BitConverter.GetBytes(_bootPRequestHandlerArgs.TimeOffset) });
+                Options.Add(0x02, new BootPOption { Code = 2, Value = BitConverter.GetBytes(IPAddress.HostToNetworkOrder(_bootPRequestHandlerArgs.TimeOffset)) });
         }
 
         private void InsertTimeServers()
