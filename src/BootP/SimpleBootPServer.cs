@@ -1,6 +1,7 @@
 namespace Oblerio.Net.BootP
 {
     using Oblerio.Net.Udp;
+    using Oblerio.Utilities.Mocking;
     using log4net;
     using System;
     using System.Collections.Generic;
@@ -54,6 +55,14 @@ namespace Oblerio.Net.BootP
         private bool _isRunning;
 
         public delegate void BootPRequestHandler(BootPRequestHandlerArgs args);
+
+        /// <summary>
+        /// Creates a server that receives on port 67 of every local address.
+        /// </summary>
+        public SimpleBootPServer(IPAddress serverAddress, BootPRequestHandler requestHandler)
+            : this(new UdpServer(new UdpClientWrapper(new IPEndPoint(IPAddress.Any, 67))), serverAddress, requestHandler)
+        {
+        }
 
         internal SimpleBootPServer(IUdpServer udpServer, IPAddress serverAddress, BootPRequestHandler requestHandler)
         {
