@@ -2,6 +2,7 @@ namespace Oblerio.Net.Tests
 {
     using Oblerio.Net.Udp;
     using Oblerio.Utilities.Mocking;
+    using System;
     using System.Collections.Concurrent;
     using System.Net;
     using System.Net.Sockets;
@@ -36,10 +37,69 @@ namespace Oblerio.Net.Tests
             server.Stop();
         }
 
-        internal static int FreePort()
+        [Fact]
+        public void DisposingARunningServerPostsNoReceiveOnTheClosedClient()
+        {
+            var client = new FakeUdpClient();
+            var server = new UdpServer(client);
+            server.Start();
+
+            server.Dispose();
+            server.ReceiveCallback(null);
+
+            Assert.True(client.Closed);
+            Assert.Equal(1, client.Receives);
+        }
+
+        [Fact]
+        public void DataArrivingAfterStopIsNotHandedOn()
+        {
+            var client = new FakeUdpClient();
+            var server = new UdpServer(client);
+            var handedOn = 0;
+            server.DataReceived += (sender, args) => handedOn++;
+            server.Start();
+            server.ReceiveCallback(null);
+
+            server.Stop();
+            server.ReceiveCallback(null);
+
+            Assert.Equal(1, handedOn);
+            Assert.Equal(2, client.Receives);
+        }
+
+        private static int FreePort()
         {
             using var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
             return ((IPEndPoint)probe.Client.LocalEndPoint).Port;
+        }
+
+        /// <summary>
+        /// Hands one datagram to every receive and, like a real client, refuses calls once closed.
+        /// </summary>
+        private class FakeUdpClient : IUdpClient
+        {
+            public int Receives { get; private set; }
+
+            public bool Closed { get; private set; }
+
+            public IAsyncResult BeginReceive(AsyncCallback requestCallback, object state)
+            {
+                ObjectDisposedException.ThrowIf(Closed, this);
+                Receives++;
+                return null;
+            }
+
+            public byte[] EndReceive(IAsyncResult asyncResult, out IPEndPoint remoteIpEndPoint)
+            {
+                ObjectDisposedException.ThrowIf(Closed, this);
+                remoteIpEndPoint = new IPEndPoint(IPAddress.Loopback, 68);
+                return new byte[] { 1 };
+            }
+
+            public int Send(byte[] dataBuffer, int bytes, IPEndPoint remoteIpEndPoint) => bytes;
+
+            public void Close() => Closed = true;
         }
     }
 }
