@@ -34,7 +34,6 @@ namespace Oblerio.Net.Tests
             IPEndPoint sender = null;
             Assert.Equal(new byte[] { 4, 5 }, peer.Receive(ref sender));
             Assert.Equal(serverEndPoint, sender);
-            server.Stop();
         }
 
         [Fact]
