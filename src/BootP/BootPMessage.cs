@@ -6,8 +6,8 @@ namespace Oblerio.Net.BootP
     partial class BootPMessage
     {
         /// <summary>
-        /// Holds the whole message; options are parsed from it and rewritten into it in place, so
-        /// its length never changes.
+        /// Holds the whole message; options are parsed from it and rewritten into it in place, and
+        /// it only grows when the rewritten options need more room.
         /// </summary>
         protected byte[] DataBuffer;
 
@@ -32,8 +32,8 @@ namespace Oblerio.Net.BootP
 
         /// <summary>
         /// Writes options from offset 240, adds the end marker 0xFF and zeroes the rest. The
-        /// dictionary's enumeration order decides byte order, and options too long for the buffer
-        /// make Array.Copy throw.
+        /// dictionary's enumeration order decides byte order, and the buffer grows when the options
+        /// and the end marker do not fit.
         /// </summary>
         public byte[] ToBytes()
         {
@@ -41,6 +41,8 @@ namespace Oblerio.Net.BootP
             foreach (var option in Options.Values)
             {
                 var optionBytes = option.ToBytes();
+                if (offset + optionBytes.Length >= DataBuffer.Length)
+                    Array.Resize(ref DataBuffer, offset + optionBytes.Length + 1);
                 Array.Copy(optionBytes, 0, DataBuffer, offset, optionBytes.Length);
                 offset += optionBytes.Length;
             }

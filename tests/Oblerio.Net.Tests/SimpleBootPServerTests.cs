@@ -105,6 +105,22 @@ namespace Oblerio.Net.Tests
         }
 
         [Fact]
+        public void GrowsAReplyWhoseOptionsDoNotFitIn300Bytes()
+        {
+            var udpServer = new FakeUdpServer();
+            new SimpleBootPServer(udpServer, IPAddress.Loopback, args =>
+            {
+                Assign(args);
+                args.Hostname = new string('h', 60);
+            });
+
+            udpServer.Receive(Request(1, 0xFF));
+
+            var (data, _) = Assert.Single(udpServer.Sent);
+            Assert.Equal(new byte[] { 12, 60 }.Concat(Enumerable.Repeat((byte)'h', 60)).Append((byte)0xFF), data[240..]);
+        }
+
+        [Fact]
         public void RefusesANullHandler()
         {
             Assert.Throws<ArgumentNullException>(() => new SimpleBootPServer(new FakeUdpServer(), IPAddress.Loopback, null));
