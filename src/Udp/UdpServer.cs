@@ -28,6 +28,7 @@ namespace Oblerio.Net.Udp
         private readonly IUdpClient _udpClient;
         private bool _serverIsRunning;
         private bool _stopping;
+        private bool _receivePosted;
 
         public delegate void DataReceivedHandler(object sender, DataReceivedHandlerArgs args);
 
@@ -88,8 +89,17 @@ namespace Oblerio.Net.Udp
                 return;
             }
             _serverIsRunning = true;
-            Stopping = false;
-            _udpClient.BeginReceive(new AsyncCallback(ReceiveCallback), null);
+            // A receive still pending from before a Stop is kept: its callback sees Stopping
+            // cleared and posts the next one, so only one receive loop runs.
+            lock (_stoppingLock)
+            {
+                Stopping = false;
+                if (!_receivePosted)
+                {
+                    _receivePosted = true;
+                    _udpClient.BeginReceive(new AsyncCallback(ReceiveCallback), null);
+                }
+            }
         }
 
         /// <summary>
@@ -148,6 +158,7 @@ namespace Oblerio.Net.Udp
                 }
                 else
                 {
+                    _receivePosted = false;
                     Log.Debug(StringResources.LookupString(1979113312));
                 }
             }

@@ -67,6 +67,23 @@ namespace Oblerio.Net.Tests
             Assert.Equal(2, client.Receives);
         }
 
+        [Fact]
+        public void StartRightAfterStopKeepsOneReceiveLoop()
+        {
+            var client = new FakeUdpClient();
+            var server = new UdpServer(client);
+            var handedOn = 0;
+            server.DataReceived += (sender, args) => handedOn++;
+            server.Start();
+            server.Stop();
+            server.Start();
+
+            server.ReceiveCallback(null);
+
+            Assert.Equal(1, handedOn);
+            Assert.Equal(2, client.Receives);
+        }
+
         private static int FreePort()
         {
             using var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
