@@ -111,8 +111,8 @@ namespace Oblerio.Net.Udp
             {
                 return;
             }
-            // Stop only sets the flag. A receive already posted still completes, but its callback
-            // hands no data on and declines to post another one.
+            // Stop only sets the flag. A receive already posted still completes, but unless Start
+            // has run again by then, its callback hands no data on and declines to post another one.
             Stopping = true;
             _serverIsRunning = false;
         }
