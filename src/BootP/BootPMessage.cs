@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace Oblerio.Net.BootP
 {
-    partial class BootPMessage
+    class BootPMessage
     {
         /// <summary>
         /// Holds the whole message; options are parsed from it and rewritten into it in place, and

@@ -7,7 +7,7 @@ namespace Oblerio.Net.BootP
     using System.Collections.Generic;
     using System.Net;
 
-    public partial class BootPRequestHandlerArgs
+    public class BootPRequestHandlerArgs
     {
         public BootPRequestHandlerArgs(string macAddress, string ipAddress)
         {

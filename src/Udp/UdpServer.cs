@@ -5,7 +5,7 @@ namespace Oblerio.Net.Udp
     using System;
     using System.Net;
 
-    public partial class DataReceivedHandlerArgs
+    public class DataReceivedHandlerArgs
     {
         public DataReceivedHandlerArgs(byte[] receivedData, IPEndPoint remoteIpEndPoint)
         {
@@ -21,7 +21,7 @@ namespace Oblerio.Net.Udp
     /// <summary>
     /// The server uses the <see cref="DataReceivedHandler">DataReceived</see> event to pass the data receieved to the client that created the server.
     /// </summary>
-    public partial class UdpServer : IUdpServer, IDisposable
+    public class UdpServer : IUdpServer, IDisposable
     {
         private static readonly ILog Log = LogManager.GetLogger(typeof(UdpServer));
         private readonly object _stoppingLock;
